@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Prepares this machine for QuataTec under Mono (run as root; safe to run again): Mono, libgdiplus,
 # Xvfb, and CUPS with the queue "Etichette" on the cups-pdf backend, the stand-in for the label
-# printer (under Mono, PrinterSettings and PrintDocument use CUPS queues).
+# printer (under Mono, PrinterSettings and PrintDocument use CUPS queues); and the stand-in for the
+# Windows spooler calls, stubs/winspool.c, where Mono's DllImport("winspool.drv") finds it.
 set -e
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-devel libgdiplus xvfb xauth cups printer-driver-cups-pdf libcups2-dev; do
+for p in mono-devel libgdiplus xvfb xauth cups printer-driver-cups-pdf libcups2-dev gcc; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
@@ -18,3 +19,4 @@ if ! running; then
   for i in $(seq 1 100); do running && break; sleep 0.2; done
 fi
 lpstat -p Etichette >/dev/null 2>&1 || lpadmin -p Etichette -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
+gcc -shared -fPIC -o /usr/local/lib/libwinspool.drv.so stubs/winspool.c -lcups && ldconfig
