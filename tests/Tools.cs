@@ -29,3 +29,23 @@ namespace Melsavan.Connector.Tests {
         public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
     }
 }
+
+namespace Melsavan.Connector.Tests {
+    /// <summary>
+    /// The shop stand-in as a process on a free port, with its own jobs folder.
+    /// </summary>
+    sealed class Shop : IDisposable {
+        public readonly string Jobs = Tools.Temp(), Code;
+        readonly Process process;
+        public Shop() {
+            process = Tools.Start("mono", "\"" + Path.Combine(Tools.Root, "stubs", "ShopStandIn", "bin", "Debug", "net48", "ShopStandIn.exe") + "\" " + Tools.FreePort() + " \"" + Jobs + "\"");
+            Code = process.StandardOutput.ReadLine();
+            process.StandardOutput.ReadToEndAsync();
+        }
+        public void Drop(string id, string printer, string scene) {
+            File.WriteAllText(Path.Combine(Jobs, Guid.NewGuid().ToString("N") + ".json"), "{\"id\":\"" + id + "\",\"title\":\"Prova " + id + "\",\"printer\":\"" + printer + "\",\"scene\":" + scene + "}");
+        }
+        public string[] Acks() { string file = Path.Combine(Jobs, "acks.log"); return File.Exists(file) ? File.ReadAllLines(file) : new string[0]; }
+        public void Dispose() { if (!process.HasExited) process.Kill(); process.Dispose(); }
+    }
+}
