@@ -6,7 +6,7 @@
 set -e
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-devel libgdiplus xvfb xauth cups printer-driver-cups-pdf libcups2-dev gcc; do
+for p in mono-devel libgdiplus xvfb xauth cups printer-driver-cups-pdf libcups2-dev gcc openssl ca-certificates-mono; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
