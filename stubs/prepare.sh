@@ -2,7 +2,8 @@
 # Prepares this machine for QuataTec under Mono (run as root; safe to run again): Mono, libgdiplus,
 # Xvfb, and CUPS with the queue "Etichette" on the cups-pdf backend, the stand-in for the label
 # printer (under Mono, PrinterSettings and PrintDocument use CUPS queues); and the stand-in for the
-# Windows spooler calls, stubs/winspool.c, where Mono's DllImport("winspool.drv") finds it.
+# Windows spooler calls, stubs/winspool.c, where Mono's DllImport("winspool.drv") finds it; and
+# the Explorer stand-in, stubs/explorer.exe, on the PATH.
 set -e
 cd "$(dirname "$0")/.."
 need=""
@@ -20,3 +21,4 @@ if ! running; then
 fi
 lpstat -p Etichette >/dev/null 2>&1 || lpadmin -p Etichette -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 gcc -shared -fPIC -o /usr/local/lib/libwinspool.drv.so stubs/winspool.c -lcups && ldconfig
+install -m 755 stubs/explorer.exe /usr/local/bin/explorer.exe
