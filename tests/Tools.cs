@@ -28,9 +28,7 @@ namespace Melsavan.Connector.Tests {
         public static (int Code, string Output, string Error) Connector(string arguments) { return Run("mono", "\"" + Exe + "\" " + arguments); }
         public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
     }
-}
 
-namespace Melsavan.Connector.Tests {
     /// <summary>
     /// The shop stand-in as a process on a free port, with its own jobs folder.
     /// </summary>
