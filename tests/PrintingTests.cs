@@ -16,13 +16,16 @@ namespace Melsavan.Connector.Tests {
     public class PrintingTests {
         internal static readonly string Label = "{\"protocol\":1,\"pages\":[{\"width\":89,\"height\":36,\"elements\":[{\"kind\":\"rect\",\"x\":5,\"y\":5,\"w\":20,\"h\":10}]}]}";
         internal static SharedPrinter Etichette() { return new SharedPrinter { Key = Json.Hash("Etichette"), Name = "Etichette", Enabled = true, FitToPrintable = false }; }
-        internal static int QueuedJobs() { return Tools.Run("lpstat", "-W all -o Etichette").Output.Split('\n').Count(line => line.StartsWith("Etichette-")); }
+        /// <summary>
+        /// The newest job number of the queue; CUPS keeps only part of its history, so counts would stop growing.
+        /// </summary>
+        internal static int LastJob() { return Tools.Run("lpstat", "-W all -o Etichette").Output.Split('\n').Where(line => line.StartsWith("Etichette-")).Select(line => int.Parse(line.Substring(10).Split(' ')[0])).DefaultIfEmpty(0).Max(); }
 
         [Fact]
         public void PrintPutsAJobIntoTheQueue() {
-            int before = QueuedJobs();
+            int before = LastJob();
             ScenePrinter.Print(Json.Read(Label), Etichette(), "prova-coda");
-            Assert.Equal(before + 1, QueuedJobs());
+            Assert.True(LastJob() > before);
         }
 
         [Fact]

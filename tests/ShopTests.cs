@@ -28,10 +28,10 @@ namespace Melsavan.Connector.Tests {
             using (var shop = new Shop()) {
                 var (store, connection) = Paired(shop);
                 shop.Drop("lavoro-1", Json.Hash("Etichette"), PrintingTests.Label);
-                int before = PrintingTests.QueuedJobs();
+                int before = PrintingTests.LastJob();
                 new Worker(store, null).RunOnce(connection);
                 Assert.StartsWith("lavoro-1\tsubmitted\t", Assert.Single(shop.Acks()));
-                Assert.Equal(before + 1, PrintingTests.QueuedJobs());
+                Assert.True(PrintingTests.LastJob() > before);
                 var entry = new LocalStore(store.DirectoryPath).Existing(connection.Id, "lavoro-1");
                 Assert.Equal(("submitted", true), (entry.Status, entry.Acked));
             }
