@@ -4,8 +4,9 @@
 # publishes FILE as /downloads/quatatec/MelsavanConnettore-VERSION-Setup.exe with a manifest
 # /downloads/quatatec/aggiornamenti.json signed by stubs/release-key.pem, in the form that
 # Updates.Verify reads, then serves the site over HTTPS on 127.0.0.1:443 until it is stopped.
-# Once per machine it makes the site's self-signed certificate, trusts it for Mono and maps the
-# name to 127.0.0.1 in /etc/hosts: that setting points the program's fixed address at this machine.
+# Once per machine it makes the site's self-signed certificate and maps the name to 127.0.0.1 in
+# /etc/hosts: that setting points the program's fixed address at this machine. Each run trusts the
+# certificate for Mono (cert-sync --user), for the user who runs it.
 set -e
 [ $# -eq 2 ] || { echo "Uso: stubs/update-site.sh FILE VERSION" >&2; exit 2; }
 file=$(realpath "$1"); version=$2; key=$(realpath "$(dirname "$0")/release-key.pem")
@@ -16,8 +17,8 @@ if [ ! -f "$certs/cert.pem" ]; then
   mkdir -p "$certs"
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$host" -addext "subjectAltName=DNS:$host" \
     -keyout "$certs/key.pem" -out "$certs/cert.pem" 2>/dev/null
-  cert-sync --user "$certs/cert.pem" >/dev/null
 fi
+cert-sync --user "$certs/cert.pem" >/dev/null
 grep -q "[[:space:]]$host" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 mkdir -p "$site/downloads/quatatec"
 name="MelsavanConnettore-$version-Setup.exe"
