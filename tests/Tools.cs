@@ -15,7 +15,6 @@ namespace Melsavan.Connector.Tests {
         public static string Temp() { string d = Path.Combine(Path.GetTempPath(), "quatatec-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
         public static Process Start(string file, string arguments) {
             var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
         }
         public static (int Code, string Output, string Error) Run(string file, string arguments) {
