@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Melsavan.Connector.Tests {
@@ -70,6 +72,40 @@ namespace Melsavan.Connector.Tests {
                 (Signed(Release(url.Replace("www.melsavan3000.example", "altro.example"), digest)), "Destinazione dell’aggiornamento non autorizzata."),
                 (Signed(Release(url.Replace(".exe", ".zip"), digest)), "Destinazione dell’aggiornamento non autorizzata.") })
                 Assert.Equal(message, Assert.Throws<InvalidDataException>(() => Updates.Verify(manifest)).Message);
+        }
+
+        static Button Find(Control parent, string text) { foreach (Control c in parent.Controls) { if (c is Button && c.Text == text) return (Button)c; var inner = Find(c, text); if (inner != null) return inner; } return null; }
+
+        [Fact]
+        public void AnInstallerThatCannotStartLeavesTheConnectorReceiving() {
+            // The published installer is a plain data file, which the system refuses to start.
+            using (new UpdateSite("1.0.5"))
+            using (var shop = new Shop()) {
+                var store = new LocalStore(Tools.Temp());
+                store.Settings.Shops.Add(ShopClient.Pair(shop.Code)); store.Settings.Printers.Add(PrintingTests.Etichette()); store.SaveSettings();
+                bool received = false, hidden = false;
+                var ui = new Thread(() => {
+                    var form = new MainForm(store, false); var install = Find(form, "Installa aggiornamento");
+                    var timer = new System.Windows.Forms.Timer { Interval = 200 }; bool tried = false; DateTime dropped = DateTime.MaxValue;
+                    timer.Tick += (s, e) => {
+                        // Confirms the installation, then closes the error message; the button is
+                        // off until the attempt has failed.
+                        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) dialog.DialogResult = DialogResult.OK;
+                        if (!install.Enabled) { tried = true; return; }
+                        if (!tried) return;
+                        if (dropped == DateTime.MaxValue) { dropped = DateTime.Now; shop.Drop("dopo-aggiornamento", Json.Hash("Altra stampante"), PrintingTests.Label); return; }
+                        if (shop.Acks().Length == 0 && DateTime.Now - dropped < TimeSpan.FromSeconds(15)) return;
+                        timer.Stop(); received = shop.Acks().Length == 1;
+                        form.Close(); hidden = !form.IsDisposed && !form.Visible;
+                        Application.ExitThread();
+                    };
+                    form.Shown += (s, e) => { Find(form, "Impostazioni").PerformClick(); install.PerformClick(); timer.Start(); };
+                    Application.Run(form);
+                });
+                ui.SetApartmentState(ApartmentState.STA); ui.Start();
+                Assert.True(ui.Join(90000));
+                Assert.True(received); Assert.True(hidden);
+            }
         }
     }
 }
