@@ -93,10 +93,10 @@ namespace Melsavan.Connector {
             // label.
             Shown += async (s,e) => { if (startHidden) { Hide(); tray.ShowBalloonTip(3500, "Melsavan è attivo", "Il connettore resta vicino all’orologio Windows.", ToolTipIcon.Info); } else ShowWindow(); await CheckUpdates(false);};
             // Closing is cancelled unless quitting was set by the tray "Esci" item or the
-            // installer path, so the window only hides and printing keeps running. On a real quit
-            // the worker is disposed and the tray icon is hidden before disposal, so no dead icon
-            // stays in the notification area.
-            FormClosing += (s,e) => { if (!quitting) { e.Cancel = true; Hide(); tray.ShowBalloonTip(2500, "Melsavan resta attivo", "Le stampanti condivise restano disponibili. Per chiudere usa Esci.", ToolTipIcon.Info); } else { worker.Dispose(); tray.Visible = false; tray.Dispose(); } };
+            // installer path, or Windows is logging off or shutting down, so the window only hides
+            // and printing keeps running. On a real quit the worker is disposed and the tray icon
+            // is hidden before disposal, so no dead icon stays in the notification area.
+            FormClosing += (s,e) => { if (!quitting && e.CloseReason != CloseReason.WindowsShutDown) { e.Cancel = true; Hide(); tray.ShowBalloonTip(2500, "Melsavan resta attivo", "Le stampanti condivise restano disponibili. Per chiudere usa Esci.", ToolTipIcon.Info); } else { worker.Dispose(); tray.Visible = false; tray.Dispose(); } };
         }
         /// <summary>
         /// Worker events are raised off the UI thread, so they are marshalled with BeginInvoke.
