@@ -9,6 +9,7 @@ namespace Melsavan.Connector {
     static class Program {
         [STAThread]
         static int Main(string[] args){
+            bool windowMode=false;
             try{
                 // Command line modes run without a window and report errors on the console with
                 // exit code 1.
@@ -23,7 +24,7 @@ namespace Melsavan.Connector {
                 }
                 // The named mutex allows one window per user session; a second start only shows a
                 // message.
-                bool created;using(var single=new Mutex(true,@"Local\QuataTec",out created)){
+                bool created;windowMode=true;using(var single=new Mutex(true,@"Local\QuataTec",out created)){
                     if(!created){MessageBox.Show("Il connettore è già aperto. Lo trovi anche vicino all’orologio Windows.","Melsavan");return 0;}
                     Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
                     LocalStore data=new LocalStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Melsavan3000","ConnettoreEtichettatrice"));
@@ -31,7 +32,7 @@ namespace Melsavan.Connector {
                     if(Array.IndexOf(args,"--compact")>=0)window.Size=new Size(900,650);
                     Application.Run(window);return 0;
                 }
-            }catch(Exception ex){if(args.Length>0){Console.Error.WriteLine(ex.ToString());return 1;}MessageBox.Show(ex.Message,"Melsavan · Impossibile avviare",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}
+            }catch(Exception ex){if(!windowMode){Console.Error.WriteLine(ex.ToString());return 1;}MessageBox.Show(ex.Message,"Melsavan · Impossibile avviare",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}
         }
     }
 }
