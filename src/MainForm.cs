@@ -231,7 +231,7 @@ namespace Melsavan.Connector {
                     // Header texts get a fixed width of at least 250 px so long status messages
                     // wrap instead of overflowing.
                     texts.AutoSize = false; texts.Width = Math.Max(250, parent.Width-60);
-                    if (texts.Text == "QuataTec") { texts.Font = new Font("Segoe UI", ClientSize.Width < 950 ? 16 : 23, FontStyle.Bold); texts.Height = 42; }
+                    if (texts.Text == "QuataTec") { var oldFont = texts.Font; texts.Font = new Font("Segoe UI", ClientSize.Width < 950 ? 16 : 23, FontStyle.Bold); oldFont.Dispose(); texts.Height = 42; }
                     if (texts == status) texts.Height = 32;
                 }
             };
@@ -256,7 +256,7 @@ namespace Melsavan.Connector {
                             card.Width = (width - 18 * columns) / columns;
                             // Only the help caption sits below y = 85, so only it is widened and
                             // given two lines of height.
-                            foreach (Label label in card.Controls.OfType<Label>()) { var l=label; if (l.Top > 85) { l.Width = card.Width - 36; l.Height = 36; l.Font = new Font("Segoe UI", 8); } }
+                            foreach (Label label in card.Controls.OfType<Label>()) { var l=label; if (l.Top > 85) { l.Width = card.Width - 36; l.Height = 36; var oldFont = l.Font; l.Font = new Font("Segoe UI", 8); oldFont.Dispose(); } }
                         }
                         // The row count is rounded up, at 151 px per row. For example, 3 cards in
                         // 2 columns give 2 rows, which is 302 px.
