@@ -5,7 +5,7 @@ using Xunit;
 namespace Melsavan.Connector.Tests {
     [Collection("Etichette")]
     public class ShopTests {
-        static (LocalStore Store, ShopConnection Connection) Paired(Shop shop) {
+        internal static (LocalStore Store, ShopConnection Connection) Paired(Shop shop) {
             var store = new LocalStore(Tools.Temp());
             var connection = ShopClient.Pair(shop.Code);
             store.Settings.Shops.Add(connection); store.Settings.Printers.Add(PrintingTests.Etichette()); store.SaveSettings();

@@ -81,8 +81,7 @@ namespace Melsavan.Connector.Tests {
             // The published installer is a plain data file, which the system refuses to start.
             using (new UpdateSite("1.0.5"))
             using (var shop = new Shop()) {
-                var store = new LocalStore(Tools.Temp());
-                store.Settings.Shops.Add(ShopClient.Pair(shop.Code)); store.Settings.Printers.Add(PrintingTests.Etichette()); store.SaveSettings();
+                var store = ShopTests.Paired(shop).Store;
                 bool received = false, hidden = false;
                 var ui = new Thread(() => {
                     var form = new MainForm(store, false); var install = Find(form, "Installa aggiornamento");
