@@ -19,7 +19,7 @@ namespace Melsavan.Connector {
       Uri uri = ValidateEndpoint(endpoint);
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
       // Redirects are not followed, so the token header is never sent to a different host.
-      HttpWebRequest r = (HttpWebRequest)WebRequest.Create(uri); r.Method = "POST"; r.ContentType = "application/json; charset=utf-8"; r.Accept = "application/json"; r.Timeout = 15000; r.ReadWriteTimeout = 15000; r.AllowAutoRedirect = false; r.KeepAlive = true; r.UserAgent = "QuataTec/1.0.2";
+      HttpWebRequest r = (HttpWebRequest)WebRequest.Create(uri); r.Method = "POST"; r.ContentType = "application/json; charset=utf-8"; r.Accept = "application/json"; r.Timeout = 15000; r.ReadWriteTimeout = 15000; r.AllowAutoRedirect = false; r.KeepAlive = true; r.UserAgent = "QuataTec/" + Brand.Version;
       if (!string.IsNullOrEmpty(token)) r.Headers["X-Melsavan-Print-Token"] = token;
       byte[] body = Encoding.UTF8.GetBytes(Json.Write(new { task = task, data = data }));
       r.ContentLength = body.Length; using (Stream s=r.GetRequestStream()) s.Write(body, 0, body.Length);
