@@ -227,12 +227,12 @@ namespace Melsavan.Connector {
             Resize += (s,e) => {
                 var side = Controls.OfType<Panel>().FirstOrDefault(v => v.Dock == DockStyle.Left); if (side != null) LayoutSidebar(side);
                 var parent = status.Parent;
-                if (parent != null) foreach (var texts in parent.Controls.OfType<Label>()) {
+                if (parent != null) foreach (var label in parent.Controls.OfType<Label>()) {
                     // Header texts get a fixed width of at least 250 px so long status messages
                     // wrap instead of overflowing.
-                    texts.AutoSize = false; texts.Width = Math.Max(250, parent.Width-60);
-                    if (texts.Text == "QuataTec") { var oldFont = texts.Font; texts.Font = new Font("Segoe UI", ClientSize.Width < 950 ? 16 : 23, FontStyle.Bold); oldFont.Dispose(); texts.Height = 42; }
-                    if (texts == status) texts.Height = 32;
+                    label.AutoSize = false; label.Width = Math.Max(250, parent.Width-60);
+                    if (label.Text == "QuataTec") { var oldFont = label.Font; label.Font = new Font("Segoe UI", ClientSize.Width < 950 ? 16 : 23, FontStyle.Bold); oldFont.Dispose(); label.Height = 42; }
+                    if (label == status) label.Height = 32;
                 }
             };
             // The resize handler is run once so the first layout matches the starting size.

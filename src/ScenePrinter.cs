@@ -50,7 +50,7 @@ namespace Melsavan.Connector {
                         // With "fit", the font shrinks 0.25 pt per step until the text fits the
                         // box height, never below 6 pt or below the requested size if that is
                         // smaller; e.g. 10 pt may end at 7.5 pt.
-                        var text=Json.Text(e,"text","");if(Json.Bool(e,"fit"))while(size>Math.Min(6,(float)Json.Number(e,"font",0))){using(var test=new Font("Arial",size,style,GraphicsUnit.Point)){var size2=graphics.MeasureString(text,test,new SizeF(r.Width,1000F),format);if(size2.Height<=r.Height+.1)break;}size=Math.Max(6,size-.25F);}
+                        var text=Json.Text(e,"text","");if(Json.Bool(e,"fit"))while(size>Math.Min(6,(float)Json.Number(e,"font",0))){using(var test=new Font("Arial",size,style,GraphicsUnit.Point)){var measured=graphics.MeasureString(text,test,new SizeF(r.Width,1000F),format);if(measured.Height<=r.Height+.1)break;}size=Math.Max(6,size-.25F);}
                         using(var font=new Font("Arial",size,style,GraphicsUnit.Point))graphics.DrawString(text,font,Brushes.Black,r,format);
                     }graphics.Restore(state);
                 }
