@@ -223,7 +223,7 @@ namespace Melsavan.Connector {
         }
         private void EnableResponsive() {
             // Each flow panel gets its own reflow handler and is laid out once immediately.
-            foreach (TabPage page in tabs.TabPages) foreach (var flow in page.Controls.OfType<FlowLayoutPanel>()) { var local = flow; local.SizeChanged += (s,e) => Reflow(local); Reflow(local); }
+            foreach (TabPage page in tabs.TabPages) foreach (var flow in page.Controls.OfType<FlowLayoutPanel>()) { flow.SizeChanged += (s,e) => Reflow(flow); Reflow(flow); }
             Resize += (s,e) => {
                 var side = Controls.OfType<Panel>().FirstOrDefault(v => v.Dock == DockStyle.Left); if (side != null) LayoutSidebar(side);
                 var parent = status.Parent;
@@ -256,7 +256,7 @@ namespace Melsavan.Connector {
                             card.Width = (width - 18 * columns) / columns;
                             // Only the help caption sits below y = 85, so only it is widened and
                             // given two lines of height.
-                            foreach (Label label in card.Controls.OfType<Label>()) { var l=label; if (l.Top > 85) { l.Width = card.Width - 36; l.Height = 36; var oldFont = l.Font; l.Font = new Font("Segoe UI", 8); oldFont.Dispose(); } }
+                            foreach (Label label in card.Controls.OfType<Label>()) { if (label.Top > 85) { label.Width = card.Width - 36; label.Height = 36; var oldFont = label.Font; label.Font = new Font("Segoe UI", 8); oldFont.Dispose(); } }
                         }
                         // The row count is rounded up, at 151 px per row. For example, 3 cards in
                         // 2 columns give 2 rows, which is 302 px.
